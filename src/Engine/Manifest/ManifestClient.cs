@@ -104,7 +104,7 @@ namespace Launcher.Engine.Manifest
                 byte[] raw = await GetBytesAsync(url, ct);
                 // The signature lives next to the release at the same URL plus ".sig".
                 byte[] sig = await GetBytesAsync(url + ".sig", ct);
-                TrustedKey signer = ReleaseSigner.VerifyAny(raw, sig, keys);
+                string signer = ReleaseSigner.VerifyAny(raw, sig, keys);
                 if (signer == null)
                 {
                     if (attempt == 0)
