@@ -8,6 +8,7 @@ using Launcher.Engine.Game;
 using Launcher.Engine.Manifest;
 using Launcher.Engine.Net;
 using Launcher.Engine.Sync;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Launcher.Tests
@@ -26,8 +27,18 @@ namespace Launcher.Tests
             release.AddVoices("en", "en", "de");
             Assert.Equal("en", (await Ensure(release, "")).Lang);
 
+            string before = LanguageSettings.Read();
             LanguageSettings.Write("de");
-            Assert.True((await Ensure(release, LanguageSettings.Read())).Downloaded);
+            try
+            {
+                Assert.True((await Ensure(release, LanguageSettings.Read())).Downloaded);
+            }
+            finally
+            {
+                // The user's own choice is put back.
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(LanguageSettings.RegistryPath))
+                    if (before == null) key.DeleteValue(LanguageSettings.ValueName); else key.SetValue(LanguageSettings.ValueName, before);
+            }
             Assert.Equal("voice de", Read(VoiceSync.DefaultPath));
             Assert.Equal("de", VoiceStore.Load(Dir).Lang);
 
