@@ -541,7 +541,9 @@ namespace Launcher.UI
         protected override void OnMouseWheel(MouseEventArgs e)
         {
             base.OnMouseWheel(e);
-            if (news.Bounds.Contains(e.Location)) news.Wheel(e.Delta);
+            // The cursor is asked rather than e.Location: Mono hands a child's wheel on to the form
+            // in the child's coordinates.
+            if (news.Bounds.Contains(PointToClient(MousePosition))) news.Wheel(e.Delta);
         }
 
         private void OpenHomepage()
