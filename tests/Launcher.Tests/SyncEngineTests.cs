@@ -143,7 +143,7 @@ namespace Launcher.Tests
 
             await Assert.ThrowsAsync<DiskSpaceException>(() => Run(release, o => o.FreeBytes = dir => 12));
 
-            Assert.Empty(release.Requests.Where(r => r.StartsWith("blobs/")));
+            Assert.DoesNotContain(release.Requests, r => r.StartsWith("blobs/"));
             Assert.False(File.Exists(Local("a.txt")));
         }
     }
