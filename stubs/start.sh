@@ -7,7 +7,7 @@
 # stubs/start.sh [--port N] [--key FILE] [--build DIR] [--install DIR] [--release DIR]
 #                [--launcher-version V] [--default-voice LANG] [--languages a,b] [-- LAUNCHER ARGS]
 #   --key FILE   the server's signing key, made when missing (default stubs/run/server-key.xml);
-#                its public half FILE.pub.json is what /work/shared/try-build takes
+#                its public half FILE.pub.json is what ../shared/try-build takes
 #   --build DIR  a launcher build to lay out, e.g. a try-build copy (default: Launcher.csproj built)
 #   --install DIR  the install folder, kept between runs (default stubs/run/install)
 #   --release DIR  the folder to publish (default stubs/sample-release)
