@@ -24,7 +24,13 @@ namespace Launcher.UI
             var currentLanguage = LanguageSettings.Read();
             using (var dialog = new SettingsForm(texts, manifest?.Voices, currentLanguage))
             {
-                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                // The flag is held while the dialog is open, so a patch-timer tick in that time is
+                // dropped instead of starting a sync under the download below.
+                syncing = true;
+                DialogResult answer;
+                try { answer = dialog.ShowDialog(this); }
+                finally { syncing = false; }
+                if (answer != DialogResult.OK) return;
                 var next = dialog.Language;
                 // A cancelled dialog, no choice or the same code in another letter case returns
                 // before any button is touched.

@@ -55,6 +55,7 @@ namespace Launcher.Engine.State
             }
             catch (InvalidDataException) { s = null; }
             catch (IOException) { s = null; }
+            catch (System.UnauthorizedAccessException) { s = null; }
             s = s ?? new LauncherState();
             s.Mirrors = s.Mirrors ?? new List<string>();
             s.Files = s.Files ?? new List<ManagedFile>();

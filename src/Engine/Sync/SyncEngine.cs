@@ -284,6 +284,7 @@ namespace Launcher.Engine.Sync
                     // download also failed.
                     if (primary != null && !ct.IsCancellationRequested)
                         ExceptionDispatchInfo.Capture(primary).Throw();
+                    ct.ThrowIfCancellationRequested();
                     throw;
                 }
             }

@@ -53,6 +53,7 @@ namespace Launcher.Engine.Sync
             }
             catch (InvalidDataException) { }
             catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
             return null;
         }
 
