@@ -35,7 +35,7 @@ namespace Launcher.Engine.Sync
         /// <summary>
         /// The voice record lives in the state folder but in its own file.
         /// </summary>
-        private static string File_(string installDir)
+        private static string RecordFile(string installDir)
         {
             return Path.Combine(StateStore.StateDir(installDir), "voice.json");
         }
@@ -48,7 +48,7 @@ namespace Launcher.Engine.Sync
         {
             try
             {
-                var p = File_(installDir);
+                var p = RecordFile(installDir);
                 if (File.Exists(p)) return Json.FromBytes<VoiceState>(File.ReadAllBytes(p));
             }
             catch (InvalidDataException) { }
@@ -64,7 +64,7 @@ namespace Launcher.Engine.Sync
         public static void Save(string installDir, VoiceState state)
         {
             Directory.CreateDirectory(StateStore.StateDir(installDir));
-            var path = File_(installDir);
+            var path = RecordFile(installDir);
             if (state == null)
             {
                 if (File.Exists(path)) File.Delete(path);
