@@ -101,8 +101,8 @@ namespace Launcher.Engine.Game
             // The installed spelling is kept because it was added first.
             var set = new HashSet<string>(InstalledTextPacks(installDir), StringComparer.OrdinalIgnoreCase);
             // A null manifest or null Languages list counts as no manifest languages.
-            var mlangs = manifest?.Languages ?? new List<string>();
-            foreach (var lang in mlangs)
+            var manifestLanguages = manifest?.Languages ?? new List<string>();
+            foreach (var lang in manifestLanguages)
                 if (IsValidCode(lang)) set.Add(lang);
             // "default" is only offered when there is something to default to.
             if (set.Count > 0) set.Add("default");
