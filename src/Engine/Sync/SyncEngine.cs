@@ -24,7 +24,7 @@ namespace Launcher.Engine.Sync
             private readonly TimeSpan interval;
             private readonly Stopwatch clock = Stopwatch.StartNew();
             /// <summary>
-            /// Update: the report's UI-side handler may be slow, so progress.Report runs outside
+            /// The report's UI-side handler may be slow, so progress.Report runs outside
             /// the lock and never holds up other reporters.
             /// </summary>
             private TimeSpan last = TimeSpan.MinValue;
@@ -93,7 +93,7 @@ namespace Launcher.Engine.Sync
             StateStore.Save(options.InstallDir, state);
 
             // Every hash the manifest still references; staged blobs outside this set are cleaned.
-            var managedRoot = new HashSet<string>(
+            var referencedHashes = new HashSet<string>(
                 manifest.Files.Select(f => f.Sha256)
                     .Concat(manifest.Voices?.Packs?.Select(p => p.Sha256) ?? Enumerable.Empty<string>())
                     .Concat(manifest.Launcher?.Files?.Select(f => f.Sha256) ?? Enumerable.Empty<string>())
@@ -102,7 +102,7 @@ namespace Launcher.Engine.Sync
 
             // The voice and launcher hashes are in the set too, so their partially staged blobs
             // stay for resume.
-            InstallJournalStore.CleanStaging(options.InstallDir, managedRoot);
+            InstallJournalStore.CleanStaging(options.InstallDir, referencedHashes);
 
             ManifestFile launcherEntry = SelfUpdate.Pending(
                 manifest, options.InstallDir, options.LauncherFile, options.LauncherVersion);
