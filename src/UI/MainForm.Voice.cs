@@ -54,7 +54,7 @@ namespace Launcher.UI
                     (done, size) => ((IProgress<SyncProgress>)progress).Report(new SyncProgress
                     {
                         Phase = SyncPhase.Voice,
-                        File = "AssetPacks/zz_voice.tpa",
+                        File = VoiceSync.DefaultPath,
                         CurrentDone = done,
                         CurrentTotal = size,
                         TotalDone = done,
@@ -74,7 +74,7 @@ namespace Launcher.UI
                 if (IsDisposed) return;
                 latest = null;
                 SetStatus("Update failed");
-                MessageBox.Show(this, "The voice pack could not be downloaded." + "\n"+ Describe(ex),
+                MessageBox.Show(this, "The voice pack could not be downloaded.\n" + Describe(ex),
                     "renroTro", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
